@@ -98,6 +98,29 @@ namespace SBSSender
                             return false;
                         }
                     }
+                    else if (arg.Equals("-flighthubaddress"))
+                    {
+                        if (i >= args.Length)
+                        {
+                            return false;
+                        }
+                        flightHubHost = args[i++];
+                    }
+                    else if (arg.Equals("-flighthubport"))
+                    {
+                        if (i >= args.Length)
+                        {
+                            return false;
+                        }
+                        try
+                        {
+                            flightHubPort = Convert.ToInt32(args[i++]);
+                        }
+                        catch (Exception e)
+                        {
+                            return false;
+                        }
+                    }
                     else if (arg.Equals("-stationid"))
                     {
 
@@ -205,6 +228,12 @@ namespace SBSSender
                     Console.WriteLine(" -sbsPort <number>");
                     Console.WriteLine("   Sets the IP port used to obtain the BaseStation feed from.");
                     Console.WriteLine("   If not set, defaults to 30003");
+                    Console.WriteLine(" -flightHubAddress <host|IP>");
+                    Console.WriteLine("   Sets the address of the IxleVo FlightHub server.");
+                    Console.WriteLine("   If not set, defaults to feed.flighthub.example");
+                    Console.WriteLine(" -flightHubPort <number>");
+                    Console.WriteLine("   Sets the IP port of the IxleVo FlightHub server.");
+                    Console.WriteLine("   If not set, defaults to 5002");
                     Console.WriteLine(" -noTime");
                     Console.WriteLine("   Does not send message timestamps to remote server.");
                     Console.WriteLine(" -quiet");
