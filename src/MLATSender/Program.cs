@@ -25,6 +25,7 @@ namespace SBSSender
             }
 
             safeMain(args);
+            GC.KeepAlive(i);
         }
 
         internal class Settings
@@ -174,12 +175,15 @@ namespace SBSSender
                     {
                         StringBuilder sb = new StringBuilder();
                         string line = sr.ReadLine();
-                        while (!string.IsNullOrWhiteSpace(line))
+                        while (line != null)
                         {
-                            if (sb.Length > 0)
-                                sb.Append(' ');
+                            if (!string.IsNullOrWhiteSpace(line))
+                            {
+                                if (sb.Length > 0)
+                                    sb.Append(' ');
 
-                            sb.Append(line.Trim());
+                                sb.Append(line.Trim());
+                            }
                             line = sr.ReadLine();
                         }
 

@@ -34,10 +34,10 @@ namespace SBSSender.Tests
         }
 
         [Fact]
-        public void SettingsFileLinesJoinIntoParameters()
+        public void SettingsFileLinesJoinIntoParametersPastBlankLines()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "-stationId 7\n-sbsPort 31003\n");
+            File.WriteAllText(file, "\n-stationId 7\n\n-sbsPort 31003\n");
             try
             {
                 Program.Settings settings = new Program.Settings();
