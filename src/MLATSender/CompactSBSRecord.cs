@@ -235,13 +235,13 @@ namespace SBSSender
         {
             result = 0U;
 
-            DateTime z;
-            if (!DateTime.TryParseExact(date + " " + time, dateTimeFormats, culture, DateTimeStyles.AssumeLocal, out z))
+            DateTime localTime;
+            if (!DateTime.TryParseExact(date + " " + time, dateTimeFormats, culture, DateTimeStyles.AssumeLocal, out localTime))
             {
                 return false;
             }
 
-            result = AsUnix(z.ToUniversalTime());
+            result = AsUnix(localTime.ToUniversalTime());
             if (result < 1433548800)    // we don't like anything before 06/06/2015 00:00
             {
                 result = 0;

@@ -15,17 +15,17 @@ namespace SBSSender
         {
             Console.WriteLine("IxleVo SBSSender.Net - [1.2]");
 
-            Mutex i = new Mutex(false, "sbssenderGuard");
-            if (!i.WaitOne(0, false))
+            Mutex instanceGuard = new Mutex(false, "sbssenderGuard");
+            if (!instanceGuard.WaitOne(0, false))
             {
-                i.Close();
-                i = null;
+                instanceGuard.Close();
+                instanceGuard = null;
                 Console.WriteLine("SBSSender already running - stopping");
                 return;
             }
 
             safeMain(args);
-            GC.KeepAlive(i);
+            GC.KeepAlive(instanceGuard);
         }
 
         internal class Settings
