@@ -19,7 +19,6 @@ namespace SBSSender
             if (!instanceGuard.WaitOne(0, false))
             {
                 instanceGuard.Close();
-                instanceGuard = null;
                 Console.WriteLine("SBSSender already running - stopping");
                 return;
             }
@@ -131,8 +130,7 @@ namespace SBSSender
                         }
                         try
                         {
-                            uint id = 0;
-                            id = Convert.ToUInt32(args[i++]);
+                            uint id = Convert.ToUInt32(args[i++]);
                             if (id > 0)
                             {
                                 StationId = id;
